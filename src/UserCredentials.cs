@@ -549,8 +549,9 @@ namespace IxmeZo.Mseries.Security
                         msDecrypt.Close();
                     } // end of using
                 }
-                catch
+                catch when (String.IsNullOrEmpty(cipherText))
                 {
+                    // A blank value stays blank; corrupt cipher text throws to the caller.
                     plainText = "";
                 }
 

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Xunit;
 
 namespace IxmeZo.Mseries.Security.Tests
@@ -50,6 +51,8 @@ namespace IxmeZo.Mseries.Security.Tests
                 Assert.Equal("dan", creds.Name);
                 Assert.Equal("HOME", creds.ClearDomain);
             }
+
+            Assert.Throws<CryptographicException>(() => new UserCredentials2(encUser, encPassword.Substring(4), encDomain, true));
         }
 
         [Fact]
