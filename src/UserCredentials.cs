@@ -184,10 +184,7 @@ namespace IxmeZo.Mseries.Security
                         _userX = Encrypt(value);
                         _userStr = value;
                     }
-                    if (_userStr == "")
-                    {
-                        _useSecurity = false;
-                    }
+                    _useSecurity = _userStr != "" && _passwordStr != "";
                 }
             }
         }
@@ -261,10 +258,7 @@ namespace IxmeZo.Mseries.Security
                         _passwordX = Encrypt(value);
                         _passwordStr = value;
                     }
-                    if (_passwordStr == "")
-                    {
-                        _useSecurity = false;
-                    }
+                    _useSecurity = _userStr != "" && _passwordStr != "";
                 }
             }
         }
