@@ -17,6 +17,7 @@ namespace IxmeZo.Mseries.Security
     public class Impersonator2 : IDisposable
     {
         private WindowsImpersonationContext _impersonationContext;
+        private WindowsIdentity _identity;
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool RevertToSelf();
@@ -33,8 +34,8 @@ namespace IxmeZo.Mseries.Security
                 try
                 {
                     // Now impersonate the user.
-                    WindowsIdentity newId = new WindowsIdentity(idToken);
-                    _impersonationContext = newId.Impersonate();
+                    _identity = new WindowsIdentity(idToken);
+                    _impersonationContext = _identity.Impersonate();
                 }
                 catch
                 {
@@ -51,6 +52,8 @@ namespace IxmeZo.Mseries.Security
             {
                 _impersonationContext.Undo();
                 _impersonationContext = null;
+                _identity.Dispose();
+                _identity = null;
             }
         }
 
@@ -382,11 +385,14 @@ namespace IxmeZo.Mseries.Security
             // check group - note IsInRole returns false if the group does not exist,
             // so we throw if false is returned, so caller knows what has happened.
 
-            WindowsPrincipal wp = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-            if( ! wp.IsInRole(role))
+            using (WindowsIdentity current = WindowsIdentity.GetCurrent())
             {
-                imp.Dispose();
-                throw new NotInRoleException("User is not in role " + role);
+                WindowsPrincipal wp = new WindowsPrincipal(current);
+                if( ! wp.IsInRole(role))
+                {
+                    imp.Dispose();
+                    throw new NotInRoleException("User is not in role " + role);
+                }
             }
 
             return imp;
