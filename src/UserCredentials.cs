@@ -142,11 +142,11 @@ namespace IxmeZo.Mseries.Security
             Password = password;
 
             //This need only be done in the constructor
-            string [] splitter = (encrypted ? Decrypt(user) : user).Split(new char[] {'/', '\\'} );
-            if (splitter.Length == 2)
+            string [] userParts = (encrypted ? Decrypt(user) : user).Split(new char[] {'/', '\\'} );
+            if (userParts.Length == 2)
             {
-                User = encrypted ? Encrypt(splitter[1]) : splitter[1];
-                Domain = encrypted ? Encrypt(splitter[0]) : splitter[0];
+                User = encrypted ? Encrypt(userParts[1]) : userParts[1];
+                Domain = encrypted ? Encrypt(userParts[0]) : userParts[0];
             }
             else
             {
@@ -329,16 +329,16 @@ namespace IxmeZo.Mseries.Security
             if (!_useSecurity)
                 return 0;
 
-            IntPtr awtToken = IntPtr.Zero;
+            IntPtr userToken = IntPtr.Zero;
 
-            int retVal = LogonUser(_userStr, _domainStr, _passwordStr, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref awtToken );
+            int retVal = LogonUser(_userStr, _domainStr, _passwordStr, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref userToken );
 
             if(retVal == 0)
             {
                 return 0;
             }
 
-            return (int)awtToken;
+            return (int)userToken;
         }
 
         /// <summary>
