@@ -80,13 +80,13 @@ namespace IxmeZo.Mseries.Security
 
         private RijndaelManaged _symmetricKey;
 
-        private string _userX;
-        private string _passwordX;
-        private string _domainX;
+        private string _encryptedUser;
+        private string _encryptedPassword;
+        private string _encryptedDomain;
 
-        private string _userStr;
-        private string _passwordStr;
-        private string _domainStr;
+        private string _clearUser;
+        private string _clearPassword;
+        private string _clearDomain;
 
         private object _credentialLock = new object(); // necessary for thread safety in some areas
 
@@ -164,7 +164,7 @@ namespace IxmeZo.Mseries.Security
             {
                 lock (_credentialLock)
                 {
-                    return _userX;
+                    return _encryptedUser;
                 }
             }
 
@@ -176,18 +176,18 @@ namespace IxmeZo.Mseries.Security
                     // then we need to close the Windows tokens.
                     Logoff();
                     // In the constructor, any time that user is set, then password will also have been
-                    // set, so _userStr will line up with _passwordStr in every combination possible.
+                    // set, so _clearUser will line up with _clearPassword in every combination possible.
                     if (_encrypted)
                     {
-                        _userX = value;
-                        _userStr = Decrypt(value);
+                        _encryptedUser = value;
+                        _clearUser = Decrypt(value);
                     }
                     else
                     {
-                        _userX = Encrypt(value);
-                        _userStr = value;
+                        _encryptedUser = Encrypt(value);
+                        _clearUser = value;
                     }
-                    _useSecurity = _userStr != "" && _passwordStr != "";
+                    _useSecurity = _clearUser != "" && _clearPassword != "";
                 }
             }
         }
@@ -198,7 +198,7 @@ namespace IxmeZo.Mseries.Security
             {
                 lock (_credentialLock)
                 {
-                    return _userStr == "" ? "<default>" : _userStr;
+                    return _clearUser == "" ? "<default>" : _clearUser;
                 }
             }
         }
@@ -212,7 +212,7 @@ namespace IxmeZo.Mseries.Security
             {
                 lock (_credentialLock)
                 {
-                    return _passwordStr;
+                    return _clearPassword;
                 }
             }
         }
@@ -226,7 +226,7 @@ namespace IxmeZo.Mseries.Security
             {
                 lock (_credentialLock)
                 {
-                    return _domainStr;
+                    return _clearDomain;
                 }
             }
         }
@@ -240,7 +240,7 @@ namespace IxmeZo.Mseries.Security
             {
                 lock (_credentialLock)
                 {
-                    return _passwordX;
+                    return _encryptedPassword;
                 }
             }
 
@@ -253,15 +253,15 @@ namespace IxmeZo.Mseries.Security
                     Logoff();
                     if (_encrypted)
                     {
-                        _passwordX = value;
-                        _passwordStr = Decrypt(value);
+                        _encryptedPassword = value;
+                        _clearPassword = Decrypt(value);
                     }
                     else
                     {
-                        _passwordX = Encrypt(value);
-                        _passwordStr = value;
+                        _encryptedPassword = Encrypt(value);
+                        _clearPassword = value;
                     }
-                    _useSecurity = _userStr != "" && _passwordStr != "";
+                    _useSecurity = _clearUser != "" && _clearPassword != "";
                 }
             }
         }
@@ -275,7 +275,7 @@ namespace IxmeZo.Mseries.Security
             {
                 lock (_credentialLock)
                 {
-                    return _domainX;
+                    return _encryptedDomain;
                 }
             }
 
@@ -289,13 +289,13 @@ namespace IxmeZo.Mseries.Security
 
                     if(_encrypted)
                     {
-                    _domainX = value;
-                        _domainStr = Decrypt(value);
+                    _encryptedDomain = value;
+                        _clearDomain = Decrypt(value);
                     }
                     else
                     {
-                        _domainX = Encrypt(value);
-                        _domainStr = value;
+                        _encryptedDomain = Encrypt(value);
+                        _clearDomain = value;
                     }
                 }
             }
@@ -331,7 +331,7 @@ namespace IxmeZo.Mseries.Security
 
             IntPtr userToken = IntPtr.Zero;
 
-            int retVal = LogonUser(_userStr, _domainStr, _passwordStr, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref userToken );
+            int retVal = LogonUser(_clearUser, _clearDomain, _clearPassword, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref userToken );
 
             if(retVal == 0)
             {
@@ -415,9 +415,9 @@ namespace IxmeZo.Mseries.Security
                 // return populated
 
                 int logonResult = LogonUser(
-                    _userStr, 
-                    _domainStr, 
-                    _passwordStr, 
+                    _clearUser, 
+                    _clearDomain, 
+                    _clearPassword, 
                     LOGON32_LOGON_INTERACTIVE, 
                     LOGON32_PROVIDER_DEFAULT,
                     ref _logonToken );
